@@ -1,0 +1,9 @@
+namespace Nordetra.Scheduling.Data
+{
+	public enum SqlTaskLockResult
+	{
+		Success,
+		FailedToAcquireLock,
+		FailedToConnectToSql,
+	}
+}

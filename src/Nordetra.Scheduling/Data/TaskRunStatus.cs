@@ -1,0 +1,10 @@
+namespace Nordetra.Scheduling.Data
+{
+    public enum TaskRunStatus
+    {
+		InProgress,
+        Succeeded,
+        Failed,
+		Cancelled,
+    }
+}
