@@ -126,7 +126,7 @@ namespace Nordetra.Scheduling
       }
 
       var factory = new ConnectionFactory();
-      factory.Protocol = Protocols.FromEnvironment();
+      factory.Protocol = Protocols.DefaultProtocol;
       factory.HostName = _rabbitMQUrl.Host;
 
       factory.RequestedHeartbeat = 10;
@@ -145,7 +145,7 @@ namespace Nordetra.Scheduling
       var channel = connection.CreateModel();
       connection.AutoClose = true;
 
-      Hashtable arguments = new Hashtable();
+      var arguments = new Dictionary<string, object>();
       if (_rabbitMQUrl.XHaPolicy == XHaPolicy.All)
       {
         arguments["x-ha-policy"] = "all";
@@ -175,7 +175,7 @@ namespace Nordetra.Scheduling
 
         try
         {
-          channel.BasicPublish(String.Empty, queueName, true, false, basicProperties, message.ToByteArray());
+          channel.BasicPublish(String.Empty, queueName, true, basicProperties, message.ToByteArray());
           _database.CreateScheduledTaskRun(run);
           channel.TxCommit();
         }
@@ -374,7 +374,7 @@ namespace Nordetra.Scheduling
 
         while (!ct.IsCancellationRequested)
         {
-          Object item;
+          BasicDeliverEventArgs item;
           bool dequeued;
           try
           {

@@ -1,5 +1,4 @@
 using Nordetra.Data;
-using Nordetra.Scheduling.Data.Resources;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -726,7 +725,7 @@ namespace Nordetra.Scheduling.Data
             }
             catch (InvalidOperationException e)
             {
-                Diag.Utility.Trace(TraceEventType.Verbose, (int)SchedulingTraceCode.FailedToOpenConnectionToSql, e, null, "Failed to open connection to SQL");
+                Diag.Utility.Trace(TraceEventType.Verbose, (int)Diag.TraceIds.ConnectionFailedTaskLock, e, null, "Failed to open connection to SQL");
                 return null;
             }
             return conn;
@@ -760,7 +759,7 @@ namespace Nordetra.Scheduling.Data
                     }
                     else
                     {
-                        Diag.Utility.Trace(TraceEventType.Information, (int)SchedulingTraceCode.AquireAppLockError, taskId, null, "ScheduledTask_AquireAppLock returned {0} for task {1}", lockResult, taskId);
+                        Diag.Utility.Trace(TraceEventType.Information, (int)Diag.TraceIds.CouldNotGetAppLockForTask, taskId, null, "ScheduledTask_AquireAppLock returned {0} for task {1}", lockResult, taskId);
                         tempTaskLock.Dispose();
                         return SqlTaskLockResult.FailedToAcquireLock;
                         
