@@ -118,7 +118,7 @@ namespace Nordetra.Scheduling.Data
         {
             ScheduledTaskCollection.FindAndModify(Query.EQ("_id", id), 
                                                   SortBy.Ascending("_id"), 
-                                                  Update.Set("period", (int)period.TotalMilliseconds ));
+                                                  Update.Set("period", (long)period.TotalMilliseconds ));
         }
 
         public void UpdateTaskNextScheduledTime(Guid id, DateTime nextScheduledTime)
@@ -242,7 +242,7 @@ namespace Nordetra.Scheduling.Data
                     Query.NE("timeCompleted", BsonNull.Value),
                     Query.LT("timeCompleted", deleteTaskRunsBefore));
 
-            var oneTimeTasks = Query.EQ("Period", 0);
+            var oneTimeTasks = Query.EQ("period", 0);
 
             using (_database.RequestStart())
             {
@@ -273,7 +273,7 @@ namespace Nordetra.Scheduling.Data
                 Query.And(
                     Query.NE("_id", currentScheduledTaskRunId),
                     Query.EQ("scheduledTaskId", scheduledTaskId),
-                    Query.EQ("status", TaskRunStatus.Scheduled),
+                    Query.EQ("status", TaskRunStatus.InProgress),
                     Query.LT("timeScheduled", previousToUtc)), update, UpdateFlags.Multi, SafeMode.True);
             return (int)result.DocumentsAffected;
         }

@@ -58,7 +58,7 @@ namespace Nordetra.Scheduling
 					var lastRun = Scheduler.GetLastRunOnMachine(scheduledTask.Id, Environment.MachineName);
 					if (lastRun == null || lastRun.Status != TaskRunStatus.InProgress)
 					{
-						if (scheduledTask.NextScheduledTime < DateTime.UtcNow)
+						if (scheduledTask.Enabled && scheduledTask.NextScheduledTime < DateTime.UtcNow)
 						{
 							var start = DateTime.UtcNow;
 							var run = new TaskRun(Guid.NewGuid(), scheduledTask.Id, start, start, null, Environment.MachineName, TaskRunStatus.InProgress, null);
