@@ -4,20 +4,29 @@ namespace Nordetra.Scheduling.Tests
   using System.Diagnostics;
   using System.Threading;
   using Nordetra.Scheduling.Data;
+  using SqlServerStandIn;
   using Xunit;
 
   /// <summary>Makes a fresh scheduling database for each test, on each backend.</summary>
   public static class Backends
   {
+    /// <summary>The SQL Server stand-in, on a free port of 127.0.0.1.</summary>
+    private static readonly Lazy<TdsServer> SqlServer = new Lazy<TdsServer>(() => new TdsServer(0));
+
     public static TheoryData<string> All
     {
-      get { return new TheoryData<string> { "mongodb" }; }
+      get { return new TheoryData<string> { "mongodb", "sqlserver" }; }
+    }
+
+    public static string SqlConnectionString(string database)
+    {
+      return "Data Source=127.0.0.1," + SqlServer.Value.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=unused;Encrypt=False";
     }
 
     public static string NewDatabase(string backend)
     {
       var name = "test" + Guid.NewGuid().ToString("N");
-      var connectionString = "mongodb://localhost/" + name;
+      var connectionString = backend == "mongodb" ? "mongodb://localhost/" + name : SqlConnectionString(name);
       SchedulingDatabaseFactory.CreateDb(connectionString);
       return connectionString;
     }

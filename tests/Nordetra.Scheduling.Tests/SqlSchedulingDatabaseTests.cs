@@ -1,0 +1,55 @@
+namespace Nordetra.Scheduling.Tests
+{
+  using System;
+  using System.Data.SqlClient;
+  using Nordetra.Data;
+  using Nordetra.Scheduling.Data;
+  using Xunit;
+  using Task = Nordetra.Scheduling.Data.Task;
+
+  public class SqlSchedulingDatabaseTests
+  {
+    [Fact]
+    public void DatabaseIsCreatedExtendedAndDeleted()
+    {
+      var created = Backends.SqlConnectionString("created" + Guid.NewGuid().ToString("N"));
+      Assert.False(SchedulingDatabaseFactory.Exists(created));
+      SchedulingDatabaseFactory.CreateDb(created);
+      Assert.True(SchedulingDatabaseFactory.Exists(created));
+      Assert.Throws<DatabaseException>(() => SchedulingDatabaseFactory.CreateDb(created));
+      SchedulingDatabaseFactory.Delete(created);
+      Assert.False(SchedulingDatabaseFactory.Exists(created));
+
+      var name = "extended" + Guid.NewGuid().ToString("N");
+      using (var connection = new SqlConnection(Backends.SqlConnectionString("master")))
+      {
+        connection.Open();
+        new SqlCommand("CREATE DATABASE [" + name + "]", connection).ExecuteNonQuery();
+      }
+      var extended = Backends.SqlConnectionString(name);
+      SchedulingDatabaseFactory.Extend(extended);
+      var task = new Task(Guid.NewGuid(), "task", 1, DateTime.UtcNow, TimeSpan.Zero, true);
+      var database = SchedulingDatabaseFactory.Create(extended);
+      database.CreateScheduledTask(task);
+      Assert.Equal("task", database.GetTask(task.Id).Name);
+      Assert.Throws<DuplicateKeyException>(() => database.CreateScheduledTask(task));
+    }
+
+    [Fact]
+    public void TaskLockIsHeldByOneTakerUntilDisposed()
+    {
+      var database = SchedulingDatabaseFactory.Create(Backends.NewDatabase("sqlserver"));
+      var taskId = Guid.NewGuid();
+      SqlTaskLock first, second, third;
+
+      Assert.Equal(SqlTaskLockResult.Success, database.AcquireTaskLock(taskId, out first));
+      Assert.Equal(SqlTaskLockResult.FailedToAcquireLock, database.AcquireTaskLock(taskId, out second));
+      Assert.Null(second);
+      Assert.Equal(SqlTaskLockResult.Success, database.AcquireTaskLock(Guid.NewGuid(), out third));
+      third.Dispose();
+      first.Dispose();
+      Assert.Equal(SqlTaskLockResult.Success, database.AcquireTaskLock(taskId, out second));
+      second.Dispose();
+    }
+  }
+}
