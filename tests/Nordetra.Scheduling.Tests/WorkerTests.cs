@@ -13,7 +13,7 @@ namespace Nordetra.Scheduling.Tests
     public readonly ConcurrentQueue<Guid> Executed = new ConcurrentQueue<Guid>();
 
     public RecordingWorker(Scheduler scheduler, string queueName)
-      : base(scheduler, queueName, 4)
+      : base(scheduler, queueName, 1)
     {
     }
 
