@@ -127,6 +127,7 @@ namespace Nordetra.Scheduling
 
       var factory = new ConnectionFactory();
       factory.Protocol = Protocols.DefaultProtocol;
+      factory.AutomaticRecoveryEnabled = false;
       factory.HostName = _rabbitMQUrl.Host;
 
       factory.RequestedHeartbeat = 10;
