@@ -177,7 +177,7 @@ namespace MongoDB.Driver
       var saved = BsonSerializer.ToDocument(typeof(T), document);
       lock (sync)
       {
-        var index = documents.FindIndex(stored => stored["_id"].CompareTo(saved["_id"]) == 0);
+        var index = documents.FindIndex(Builders.Query.EQ("_id", saved["_id"]).Matches);
         if (index < 0) documents.Add(saved); else documents[index] = saved;
       }
     }
