@@ -92,7 +92,7 @@ namespace Nordetra.Scheduling.Data
       {
         var scheduledTask = (Task)document;
         id = scheduledTask.Id;
-        idNominalType = typeof(Task);
+        idNominalType = typeof(Guid);
         idGenerator = null;
         return true;
       }

@@ -72,9 +72,20 @@ namespace Nordetra.Scheduling.Data
         }
 
                
+        private static readonly object _registerSerializersLock = new object();
+        private static bool _serializersRegistered;
+
+        // The driver takes one serializer per type for the life of the process: register it once.
         private static void registerSerializers()
         {
-            BsonSerializer.RegisterSerializer(typeof(Task), new ScheduledTaskRowSerializer());
+            lock (_registerSerializersLock)
+            {
+                if (!_serializersRegistered)
+                {
+                    BsonSerializer.RegisterSerializer(typeof(Task), new ScheduledTaskRowSerializer());
+                    _serializersRegistered = true;
+                }
+            }
         }
 
         public static string GetDatabase(string connectionString)

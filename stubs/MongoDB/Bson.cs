@@ -161,6 +161,10 @@ namespace MongoDB.Bson.Serialization
     {
       lock (_serializers)
       {
+        if (_serializers.ContainsKey(type))
+        {
+          throw new InvalidOperationException("A serializer is already registered for type " + type.FullName + ".");
+        }
         _serializers[type] = serializer;
       }
     }

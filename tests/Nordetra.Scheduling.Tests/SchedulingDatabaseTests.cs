@@ -20,14 +20,15 @@ namespace Nordetra.Scheduling.Tests
     [MemberData(nameof(Backends.All), MemberType = typeof(Backends))]
     public void TasksAreKeptUpdatedAndUnscheduledWithTheirRuns(string backend)
     {
-      var database = SchedulingDatabaseFactory.Create(Backends.NewDatabase(backend));
+      var connectionString = Backends.NewDatabase(backend);
+      var database = SchedulingDatabaseFactory.Create(connectionString);
       var scheduler = new Scheduler(database, null, null);
       var queued = new Task(Guid.NewGuid(), "queued", 1, Now.AddHours(-1), TimeSpan.FromHours(1), true);
       var timer = new Task(Guid.NewGuid(), "timer", 2, Now.AddHours(-1), TimeSpan.Zero, false);
       scheduler.Schedule(queued);
       scheduler.Schedule(timer);
 
-      var read = scheduler.GetTask(queued.Id);
+      var read = SchedulingDatabaseFactory.Create(connectionString).GetTask(queued.Id);
       Assert.Equal(("queued", 1, true, true, TimeSpan.FromHours(1)), (read.Name, read.TaskType, read.Enabled, read.QueuedTask, read.Period));
       Assert.Equal(timer.Id, scheduler.GetTasks(2).Single().Id);
       Assert.Equal(timer.Id, scheduler.GetTasksByQueuedTask(false).Single().Id);
