@@ -23,6 +23,17 @@ namespace Nordetra.Scheduling.Tests
       return "Data Source=127.0.0.1," + SqlServer.Value.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=unused;Encrypt=False";
     }
 
+    /// <summary>A SQL Server connection string to a port of 127.0.0.1 where nothing listens any more.</summary>
+    public static string UnreachableSqlConnectionString()
+    {
+      int port;
+      using (var stopped = new TdsServer(0))
+      {
+        port = stopped.Port;
+      }
+      return "Data Source=127.0.0.1," + port + ";Initial Catalog=unreachable;User ID=sa;Password=unused;Encrypt=False";
+    }
+
     public static string NewDatabase(string backend)
     {
       var name = "test" + Guid.NewGuid().ToString("N");

@@ -27,6 +27,14 @@ namespace Nordetra.Scheduling.Tests
         new SqlCommand("CREATE DATABASE [" + name + "]", connection).ExecuteNonQuery();
       }
       var extended = Backends.SqlConnectionString(name);
+
+      // Without the schema the lock procedure fails, each time: a failure keeps no connection of a pool of one.
+      var withoutSchema = SchedulingDatabaseFactory.Create(extended + ";Max Pool Size=1");
+      for (var attempt = 0; attempt < 2; attempt++)
+      {
+        Assert.Throws<DatabaseException>(() => withoutSchema.AcquireTaskLock(Guid.NewGuid(), out _));
+      }
+
       SchedulingDatabaseFactory.Extend(extended);
       var task = new Task(Guid.NewGuid(), "task", 1, DateTime.UtcNow, TimeSpan.Zero, true);
       var database = SchedulingDatabaseFactory.Create(extended);
@@ -50,6 +58,10 @@ namespace Nordetra.Scheduling.Tests
       first.Dispose();
       Assert.Equal(SqlTaskLockResult.Success, database.AcquireTaskLock(taskId, out second));
       second.Dispose();
+
+      var unreachable = SchedulingDatabaseFactory.Create(Backends.UnreachableSqlConnectionString());
+      Assert.Equal(SqlTaskLockResult.FailedToConnectToSql, unreachable.AcquireTaskLock(taskId, out first));
+      Assert.Null(first);
     }
   }
 }

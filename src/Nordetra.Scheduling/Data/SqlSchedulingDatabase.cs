@@ -723,7 +723,7 @@ namespace Nordetra.Scheduling.Data
             {
                 conn.Open();
             }
-            catch (InvalidOperationException e)
+            catch (Exception e) when (e is InvalidOperationException || e is SqlException)
             {
                 Diag.Utility.Trace(TraceEventType.Verbose, (int)Diag.TraceIds.ConnectionFailedTaskLock, e, null, "Failed to open connection to SQL");
                 return null;
@@ -734,9 +734,10 @@ namespace Nordetra.Scheduling.Data
         public SqlTaskLockResult AcquireTaskLock(Guid taskId, out SqlTaskLock taskLock)
         {
             taskLock = null;
+            SqlConnection connection = null;
             try
             {
-                var connection = getTaskLockConnection();
+                connection = getTaskLockConnection();
                     if (connection == null)
                     {
                         return SqlTaskLockResult.FailedToConnectToSql;
@@ -769,6 +770,14 @@ namespace Nordetra.Scheduling.Data
             catch (SqlException exception)
             {
                 throw wrap(exception);
+            }
+            finally
+            {
+                if (taskLock == null && connection != null)
+                {
+                    // No lock was handed out: closing the connection rolls back its transaction.
+                    connection.Dispose();
+                }
             }
         }
     }
