@@ -361,7 +361,18 @@ namespace Nordetra.Scheduling
 
     private bool innerQueuedTaskLoop(Worker worker, CancellationToken ct)
     {
-      using (var channel = getRabbitMQChannel(worker.QueueName))
+      IModel channel;
+      try
+      {
+        channel = getRabbitMQChannel(worker.QueueName);
+      }
+      catch (BrokerUnreachableException e)
+      {
+        Diag.Utility.Trace(TraceEventType.Warning, (int)Diag.TraceIds.LostConnectionToQueue, e, null, null, "Could not connect to queue server. Retrying.");
+        return ct.WaitHandle.WaitOne(1000);
+      }
+
+      using (channel)
       {
         if (ct.IsCancellationRequested)
         {
@@ -407,6 +418,8 @@ namespace Nordetra.Scheduling
             }
             else if (result == SqlTaskLockResult.FailedToConnectToSql)
             {
+              // Hand the message back to the queue for this or another worker to take later.
+              channel.BasicReject(e.DeliveryTag, true);
               Thread.Sleep(10);
             }
             else if (result == SqlTaskLockResult.Success)

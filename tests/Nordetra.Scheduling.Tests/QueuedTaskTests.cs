@@ -1,7 +1,11 @@
 namespace Nordetra.Scheduling.Tests
 {
   using System;
+  using System.Collections.Generic;
+  using System.Diagnostics;
   using System.Linq;
+  using System.Net;
+  using System.Net.Sockets;
   using System.Threading;
   using Nordetra.Scheduling.Data;
   using RabbitMQ.Client;
@@ -28,23 +32,50 @@ namespace Nordetra.Scheduling.Tests
       }
     }
 
-    /// <summary>Runs the worker's queue loop until the condition holds, checks that cancelling ends it, then drops the queue and says how many messages were left on it.</summary>
-    private static uint runQueuedTaskLoop(Worker worker, Func<bool> condition)
+    private static IConnection queueConnection()
     {
+      return new ConnectionFactory { HostName = "localhost" }.CreateConnection();
+    }
+
+    /// <summary>Runs the workers' queue loops, each started once the one before consumes, until the condition holds, checks that cancelling ends them, then drops the queue and says how many messages were left on it.</summary>
+    private static uint runQueuedTaskLoop(Func<bool> condition, params Worker[] workers)
+    {
+      var queueName = workers[0].QueueName;
       using (var cancel = new CancellationTokenSource())
       {
-        var loop = System.Threading.Tasks.Task.Run(() => worker.ExecuteQueuedTaskLoop(cancel.Token));
+        var loops = new List<System.Threading.Tasks.Task>();
+        foreach (var worker in workers)
+        {
+          if (loops.Count != 0)
+          {
+            using (var connection = queueConnection())
+            using (var channel = connection.CreateModel())
+            {
+              Backends.WaitUntil(() => channel.QueueDeclarePassive(queueName).ConsumerCount == loops.Count);
+            }
+          }
+          loops.Add(System.Threading.Tasks.Task.Run(() => worker.ExecuteQueuedTaskLoop(cancel.Token)));
+        }
         Backends.WaitUntil(condition);
         cancel.Cancel();
-        Assert.True(loop.Wait(TimeSpan.FromSeconds(10)));
+        Assert.True(System.Threading.Tasks.Task.WaitAll(loops.ToArray(), TimeSpan.FromSeconds(10)));
       }
 
-      using (var connection = new ConnectionFactory { HostName = "localhost" }.CreateConnection())
+      using (var connection = queueConnection())
       using (var channel = connection.CreateModel())
       {
-        var left = channel.QueueDeclarePassive(worker.QueueName).MessageCount;
-        channel.QueueDelete(worker.QueueName);
+        var left = channel.QueueDeclarePassive(queueName).MessageCount;
+        channel.QueueDelete(queueName);
         return left;
+      }
+    }
+
+    private static void rabbitmqctl(string command)
+    {
+      using (var process = Process.Start("rabbitmqctl", command))
+      {
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
       }
     }
 
@@ -75,7 +106,7 @@ namespace Nordetra.Scheduling.Tests
       Assert.True(scheduler.GetTask(periodic.Id).NextScheduledTime > DateTime.UtcNow);
 
       var worker = new RecordingWorker(scheduler, mapping.Queue);
-      Assert.Equal(0u, runQueuedTaskLoop(worker, () => scheduler.GetTaskHistory().All(r => r.Status != TaskRunStatus.InProgress)));
+      Assert.Equal(0u, runQueuedTaskLoop(() => scheduler.GetTaskHistory().All(r => r.Status != TaskRunStatus.InProgress), worker));
 
       Assert.Equal(3, worker.Executed.Count);
       foreach (var task in new[] { periodic, oneTime })
@@ -108,10 +139,63 @@ namespace Nordetra.Scheduling.Tests
 
         // The worker takes one message at a time: the free task's comes only once the locked task's is acked.
         var worker = new RecordingWorker(scheduler, mapping.Queue);
-        Assert.Equal(0u, runQueuedTaskLoop(worker, () => scheduler.GetTaskHistory(free.Id).Single().Status == TaskRunStatus.Succeeded));
+        Assert.Equal(0u, runQueuedTaskLoop(() => scheduler.GetTaskHistory(free.Id).Single().Status == TaskRunStatus.Succeeded, worker));
 
         Assert.Equal(new[] { free.Id }, worker.Executed);
         Assert.Equal(TaskRunStatus.InProgress, scheduler.GetTaskHistory(locked.Id).Single().Status);
+      }
+    }
+
+    [Fact]
+    public void AWorkerThatCannotReachSqlHandsItsMessagesBackToTheQueue()
+    {
+      var mapping = new QueueMapping();
+      var scheduler = new Scheduler(SchedulingDatabaseFactory.Create(Backends.NewDatabase("sqlserver")), QueueUrl, mapping);
+      var task = new Task(Guid.NewGuid(), "task", 1, DateTime.UtcNow.AddMinutes(-1), TimeSpan.Zero, true);
+      scheduler.Schedule(task);
+      scheduler.ScheduleTasks();
+
+      // The first worker takes the message but cannot lock its task; the second, started after it, runs it.
+      var unreachable = new Scheduler(SchedulingDatabaseFactory.Create(Backends.UnreachableSqlConnectionString()), QueueUrl, mapping);
+      var stranded = new RecordingWorker(unreachable, mapping.Queue);
+      var worker = new RecordingWorker(scheduler, mapping.Queue);
+      Assert.Equal(0u, runQueuedTaskLoop(() => scheduler.GetTaskHistory(task.Id).Single().Status == TaskRunStatus.Succeeded, stranded, worker));
+      Assert.Empty(stranded.Executed);
+    }
+
+    [Fact]
+    public void TheQueueLoopWaitsForABrokerThatIsDownWhenItStarts()
+    {
+      var mapping = new QueueMapping();
+      var scheduler = new Scheduler(SchedulingDatabaseFactory.Create(Backends.NewDatabase("sqlserver")), QueueUrl, mapping);
+      var task = new Task(Guid.NewGuid(), "task", 1, DateTime.UtcNow.AddMinutes(-1), TimeSpan.Zero, true);
+      scheduler.Schedule(task);
+      scheduler.ScheduleTasks();
+
+      // While the broker is down, the test stands on its port and refuses the loop's first connection.
+      rabbitmqctl("stop_app");
+      var brokerPort = new TcpListener(IPAddress.IPv6Any, 5672);
+      try
+      {
+        brokerPort.Server.DualMode = true;
+        brokerPort.Start();
+        var firstAttempt = brokerPort.AcceptTcpClientAsync();
+        Assert.Equal(0u, runQueuedTaskLoop(() =>
+        {
+          if (firstAttempt != null && firstAttempt.IsCompleted)
+          {
+            firstAttempt.Result.Dispose();
+            brokerPort.Stop();
+            rabbitmqctl("start_app");
+            firstAttempt = null;
+          }
+          return scheduler.GetTaskHistory(task.Id).Single().Status == TaskRunStatus.Succeeded;
+        }, new RecordingWorker(scheduler, mapping.Queue)));
+      }
+      finally
+      {
+        brokerPort.Stop();
+        rabbitmqctl("start_app");
       }
     }
   }
