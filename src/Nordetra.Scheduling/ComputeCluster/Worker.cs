@@ -87,7 +87,7 @@ namespace Nordetra.Scheduling
 									Scheduler.UpdateTaskNextScheduledTime(scheduledTask.Id, scheduledTask.NextScheduledTime);
 								}
 
-								Diag.Utility.Trace(TraceEventType.Warning, 301, ex, run.ScheduledTaskId, run.Id, "Encountered exception executing scheduled task run with Id = {0}.", run.Id);
+								Diag.Utility.Trace(TraceEventType.Warning, (int)Diag.TraceIds.WorkerNonQueuedTasks, ex, run.ScheduledTaskId, run.Id, "Encountered exception executing scheduled task run with Id = {0}.", run.Id);
 								continue;
 							}
 							run.TimeCompleted = DateTime.UtcNow;
