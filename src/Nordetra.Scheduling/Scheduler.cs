@@ -1,7 +1,6 @@
 namespace Nordetra.Scheduling
 {
   using System;
-  using System.Collections;
   using System.Collections.Generic;
   using System.Diagnostics;
   using System.IO;
@@ -386,11 +385,11 @@ namespace Nordetra.Scheduling
 
         while (!ct.IsCancellationRequested)
         {
-          BasicDeliverEventArgs item;
+          BasicDeliverEventArgs e;
           bool dequeued;
           try
           {
-            dequeued = consumer.Queue.Dequeue(0, out item);
+            dequeued = consumer.Queue.Dequeue(0, out e);
           }
           catch (EndOfStreamException)
           {
@@ -403,7 +402,6 @@ namespace Nordetra.Scheduling
           if (dequeued)
           {
             // if an item was dequeued, handle the message
-            var e = (BasicDeliverEventArgs)item;
             var message = TaskQueueMessage.FromByteArray(e.Body);
             SqlTaskLock appLock;
             var result = _database.AcquireTaskLock(message.ScheduledTaskId, out appLock);
