@@ -266,11 +266,11 @@ namespace Nordetra.Scheduling
         return;
       }
 
-      int getCancelledRunCount = _database.CancelPreviousRuns(scheduledTask.Id, taskRun.Id, DateTime.UtcNow);
+      int cancelledRunCount = _database.CancelPreviousRuns(scheduledTask.Id, taskRun.Id, DateTime.UtcNow);
 
-      if (getCancelledRunCount > 0)
+      if (cancelledRunCount > 0)
       {
-        Diag.Utility.Trace(TraceEventType.Error, (int)Diag.TraceIds.TaskQueueDequeueCancelledRuns, scheduledTask.Id, taskRun.Id, "TaskQueue.Dequeue() cancelled {0} previous runs.", getCancelledRunCount);
+        Diag.Utility.Trace(TraceEventType.Error, (int)Diag.TraceIds.TaskQueueDequeueCancelledRuns, scheduledTask.Id, taskRun.Id, "TaskQueue.Dequeue() cancelled {0} previous runs.", cancelledRunCount);
       }
 
       taskRun.TimeStarted = DateTime.UtcNow;
