@@ -40,7 +40,7 @@ namespace Nordetra.Scheduling.Data
             var server = MongoServer.Create(urlBuilder.ToString());
             server.Connect();
 
-            server.DropDatabase(GetDatabase(dbConnectionString));
+            server.DropDatabase(databaseName);
         }
 
         public static bool Exists(string dbConnectionString) 
@@ -262,7 +262,7 @@ namespace Nordetra.Scheduling.Data
 
                 foreach (var task in oneTimeScheduledTasks)
                 {
-                    if ((runsInfo).Any(x => x.ScheduledTaskId == task.Id))
+                    if (runsInfo.Any(x => x.ScheduledTaskId == task.Id))
                     {
                         ScheduledTaskCollection.Remove(Query.EQ("_id", task.Id));
                     }
