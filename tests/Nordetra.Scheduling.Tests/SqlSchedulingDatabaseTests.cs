@@ -20,6 +20,13 @@ namespace Nordetra.Scheduling.Tests
       SchedulingDatabaseFactory.Delete(created);
       Assert.False(SchedulingDatabaseFactory.Exists(created));
 
+      // A connection string without a database name is refused, not taken for a database named ''.
+      var noName = new SqlConnectionStringBuilder(created);
+      noName.Remove("Initial Catalog");
+      Assert.Throws<InvalidOperationException>(() => SchedulingDatabaseFactory.Exists(noName.ToString()));
+      Assert.Contains("not specified", Assert.Throws<DatabaseException>(() => SchedulingDatabaseFactory.CreateDb(noName.ToString())).Message);
+      Assert.Contains("not specified", Assert.Throws<DatabaseException>(() => SchedulingDatabaseFactory.Delete(noName.ToString())).Message);
+
       var name = "extended" + Guid.NewGuid().ToString("N");
       using (var connection = new SqlConnection(Backends.SqlConnectionString("master")))
       {

@@ -21,7 +21,7 @@ namespace Nordetra.Scheduling.Data
             try
             {
                 var builder = new SqlConnectionStringBuilder(connectionString);
-                if (builder.InitialCatalog == null)
+                if (String.IsNullOrEmpty(builder.InitialCatalog))
                 {
                     throw new DatabaseException("The database name was not specified in the connection string");
                 }
@@ -56,7 +56,7 @@ namespace Nordetra.Scheduling.Data
             try
             {
                 var builder = new SqlConnectionStringBuilder(connectionString);
-                if (builder.InitialCatalog == null)
+                if (String.IsNullOrEmpty(builder.InitialCatalog))
                 {
                     throw new DatabaseException("The database name was not specified in the connection string");
                 }
@@ -85,7 +85,7 @@ namespace Nordetra.Scheduling.Data
         internal static bool Exists(string connectionString)
         {
             var builder = new SqlConnectionStringBuilder(connectionString);
-            if (builder.InitialCatalog == null)
+            if (String.IsNullOrEmpty(builder.InitialCatalog))
             {
                 throw new InvalidOperationException("The database name was not specified in the connection string");
             }
